@@ -1,0 +1,727 @@
+using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Windows.Graphics.Capture;
+using Windows.Storage;
+using Launcher = Windows.System.Launcher;
+using WindowsPoint = Windows.Foundation.Point;
+using TelsaTix.Camera;
+using TelsaTix.Media;
+using TelsaTix.Settings;
+using TelsaTix.Virtual;
+using TelsaTix.Windows;
+
+namespace TelsaTix;
+
+public sealed partial class MainWindow : Window
+{
+    private static readonly HttpClient RemoteMediaHttp = new();
+    private bool _installationStatsEnabled;
+    private bool _operationsBusy;
+    private bool _remoteDialogOpen;
+    private bool _windowClosed;
+    private OperationsResponse? _operations;
+    private SyncResponse? _sync;
+    private DateTimeOffset _lastRegistration;
+    private DateTimeOffset _lastUpdateCheck;
+    private DispatcherQueueTimer? _operationsTimer;
+    private DispatcherQueueTimer? _syncTimer;
+    private static readonly HashSet<string> ImageExtensions = [".jpg", ".jpeg", ".png", ".webp", ".bmp", ".gif"];
+    private static readonly HashSet<string> VideoExtensions = [".mp4", ".mkv", ".avi", ".mov", ".webm", ".wmv", ".asf", ".m4v"];
+
+    private StorageFile? _currentFile;
+    private StorageFile? _pendingVideoFile;
+    private bool _isImage;
+    private bool _isDrawing;
+    private bool _textPlacementMode;
+    private Microsoft.UI.Xaml.Shapes.Polyline? _activeStroke;
+    private bool _overlayCaptureRunning;
+    private bool _overlayCaptureRequested;
+    private FrameworkElement? _movingAnnotation;
+    private WindowsPoint _lastMovePoint;
+    private int _language;
+    private bool _telemetryEnabled;
+    private DispatcherQueueTimer? _previewCarouselTimer;
+    private int _previewCarouselIndex;
+    private static readonly Dictionary<string, (string English, string French)>
+        LocalizedText;
+    private static readonly Dictionary<string, string[]> AdditionalTranslations;
+
+    private void StartOperations()
+    {
+        _installationStatsEnabled = true;
+        _installId = ClientOperations.InstallationId();
+        _syncTimer = DispatcherQueue.CreateTimer();
+        _syncTimer.Interval = TimeSpan.FromMinutes(5);
+        _syncTimer.Tick += async (_, _) => await SynchronizeOperationsAsync();
+        _syncTimer.Start();
+        _operationsTimer = DispatcherQueue.CreateTimer();
+        _operationsTimer.Interval = TimeSpan.FromMinutes(30);
+        _operationsTimer.Tick += async (_, _) => await CheckAutomaticUpdateAsync();
+        _operationsTimer.Start();
+        RootLayout.Loaded += async (_, _) =>
+        {
+            await SynchronizeOperationsAsync();
+            await CheckAutomaticUpdateAsync();
+        };
+        Closed += (_, _) =>
+        {
+            _windowClosed = true;
+            _syncTimer?.Stop();
+            _operationsTimer?.Stop();
+            _operationsCancellation.Cancel();
+        };
+    }
+
+    private async Task CheckAutomaticUpdateAsync()
+    {
+        if (_windowClosed || _operationsBusy ||
+            _worker.Running || _worker.Stopping || _remoteDialogOpen) return;
+        _operationsBusy = true;
+        try
+        {
+            var operations = await ClientOperations.FetchAsync(_operationsCancellation.Token);
+            var policy = operations.Config.Updates;
+            if (!policy.Enabled ||
+                !policy.AutomaticChecks ||
+                DateTimeOffset.UtcNow - _lastUpdateCheck < TimeSpan.FromHours(policy.IntervalHours)) return;
+            _lastUpdateCheck = DateTimeOffset.UtcNow;
+            SaveSettings();
+            var update = await RemoteServices.CheckForUpdateAsync(_operationsCancellation.Token);
+            if (update is null)
+                OperationsStatus.Text = $"已是最新版本（{RemoteServices.CurrentVersion()}）";
+            else await OfferUpdateAsync(update);
+        }
+        catch (OperationCanceledException) when (_windowClosed) { }
+        catch (Exception ex) when (!_windowClosed)
+        {
+            OperationsStatus.Text = "自动检查更新失败 · 稍后重试";
+            App.Log("AutomaticUpdate", ex.ToString());
+        }
+        finally { _operationsBusy = false; }
+    }
+
+    private async Task SynchronizeOperationsAsync()
+    {
+        if (_operationsBusy || _windowClosed || _initializing) return;
+        _operationsBusy = true;
+        try
+        {
+            var sentAcks = _pendingAcks.ToArray();
+            SyncResponse response;
+            try
+            {
+                response = await ClientSync.SyncAsync(_installId, _channel, null,
+                    _worker.Running, DriverManager.IsInstalled(), _telemetryEnabled,
+                    sentAcks, _operationsCancellation.Token);
+            }
+            catch (DeviceBlockedException blocked)
+            {
+                // 设备被管理员停用：立即停止自动同步并提示用户
+                _syncTimer?.Stop();
+                OperationsStatus.Text = "设备已被管理员停用 · " + blocked.Message;
+                App.Log("DeviceBlocked", blocked.Message);
+                return;
+            }
+            if (_windowClosed || !_installationStatsEnabled) return;
+            foreach (var ack in sentAcks)
+                _pendingAcks.RemoveAll(pending => pending.Id == ack.Id);
+            _sync = response;
+            _operations = new OperationsResponse
+            {
+                Revision = response.ConfigRevision,
+                Config = response.Config
+            };
+            if (sentAcks.Length > 0) _lastRegistration = DateTimeOffset.UtcNow;
+            OperationsStatus.Text =
+                $"控制台已同步 · 配置 v{response.ConfigRevision} · {response.PollSeconds} 秒后再次同步";
+            // 按服务端下发节奏调整后续同步间隔
+            if (response.PollSeconds != (int)_syncTimer!.Interval.TotalSeconds)
+                _syncTimer.Interval = TimeSpan.FromSeconds(response.PollSeconds);
+            ApplyAdvertisement();
+            await ExecuteRemoteCommandsAsync(response.Commands);
+            await ShowAnnouncementsAsync(response.Announcements);
+            await HandleUpdateAsync(response);
+            await ShowAdvertisementPopupAsync();
+        }
+        catch (Exception ex) when (!_windowClosed)
+        {
+            _operations = null;
+            ApplyAdvertisement();
+            OperationsStatus.Text = "远程服务连接失败 · 稍后自动重试";
+            App.Log("Sync", ex.ToString());
+        }
+        catch (OperationCanceledException) when (_windowClosed) { }
+        finally { _operationsBusy = false; }
+    }
+
+    private async Task ExecuteRemoteCommandsAsync(
+        IReadOnlyList<SyncCommand> commands)
+    {
+        foreach (var command in commands)
+        {
+            if (_windowClosed) return;
+            var (result, message) = await ExecuteCommandAsync(command);
+            _pendingAcks.Add(new SyncAck(command.Id, result, message));
+            App.Log("RemoteCommand", $"{command.Command} -> {result} {message}");
+        }
+    }
+
+    private async Task<(string Result, string Message)> ExecuteCommandAsync(
+        SyncCommand command)
+    {
+        try
+        {
+            switch (command.Command)
+            {
+                case "output.start":
+                {
+                    if (_worker.Running || _worker.Stopping)
+                        return ("completed", "输出已在运行");
+                    if (_currentFile is null)
+                        return ("failed", "桌面端没有选中素材");
+                    RefreshDriverStatus();
+                    if (_worker.Driver != OutputDriver.Preview)
+                    {
+                        Output.SelectedIndex = 0;
+                        if (_worker.Driver != OutputDriver.Native)
+                            return ("failed",
+                                "请先在桌面端完成虚拟摄像头驱动安装");
+                    }
+                    StartOutput();
+                    return _worker.Driver != OutputDriver.Preview ||
+                        !_driverInstalled
+                        ? ("completed", "虚拟摄像头输出已启动")
+                        : ("failed", "预览窗口回退后虚拟摄像头未启动");
+                }
+                case "output.stop":
+                    _worker.Stop();
+                    return ("completed", "输出已停止");
+                case "output.mirror":
+                    Mirror.IsChecked = FlagValue(command, "enabled") == true;
+                    ApplyPreviewTransform();
+                    return ("completed", "镜像设置已更新");
+                case "output.loop":
+                    Loop.IsChecked = FlagValue(command, "enabled") == true;
+                    _worker.SetLoop(Loop.IsChecked.GetValueOrDefault());
+                    return ("completed", "循环播放设置已更新");
+                case "output.image_sequence.advance":
+                    return _worker.RequestSequenceAdvance()
+                        ? ("completed", "已触发素材切换")
+                        : ("failed", "当前输出没有图片序列");
+                case "source.select_first_file":
+                    if (!_sourceFiles.Any())
+                        return ("failed", "素材搜索结果为空");
+                    SourceCombo.SelectedIndex = 0;
+                    return ("completed", "已选择第一个搜索到的素材");
+                case "source.reload":
+                    if (_currentFile is null)
+                        return ("failed", "桌面端没有当前素材");
+                    await ReloadCurrentMediaAsync();
+                    return ("completed", "素材已重新加载");
+                case "source.set_media_url":
+                    return await SetRemoteMediaSourceAsync(command);
+                case "output.select_file_index":
+                {
+                    if (!_currentImages.Any())
+                        return ("failed", "当前素材没有可切换的图片文件");
+                    var index = (int?)NumberValue(command, "index");
+                    if (index is null)
+                        return ("failed", "缺少 index 参数");
+                    SequenceStart.Value = Math.Clamp(
+                        index.Value, SequenceStart.Minimum, SequenceStart.Maximum);
+                    ShowPreview();
+                    return ("completed", "图片序列起始位置已更新");
+                }
+                case "watermark.apply":
+                ApplyWatermark(
+                    TextValue(command, "text"),
+                    TextValue(command, "position"),
+                    NumberValue(command, "opacity") ?? 100,
+                    NumberValue(command, "size") ?? 28);
+                return ("completed", "远程水印已更新");
+                case "driver.status":
+                    RefreshDriverStatus();
+                    return ("completed", DriverStatus.Text);
+                case "driver.install":
+                    await InstallDriverAsync();
+                    return _driverInstalled
+                        ? ("completed", "覆盖驱动已安装")
+                        : ("failed", DriverStatus.Text);
+                case "driver.uninstall":
+                    await UninstallDriverAsync();
+                    return !_driverInstalled
+                        ? ("completed", "覆盖驱动已卸载")
+                        : ("failed", DriverStatus.Text);
+                case "diagnostics.collect":
+                case "diagnostics.upload":
+                {
+                    var path = await WriteDiagnosticsAsync();
+                    var upload = command.Command == "diagnostics.upload";
+                    var uploaded = upload ? await ClientOperations.UploadDiagnosticsAsync(_installId, path) : false;
+                    return upload
+                        ? (uploaded ? ("completed", "诊断包已上传至运维中心") : ("failed", "诊断包上传失败"))
+                        : ("completed", "诊断包已生成");
+                }
+                case "restart.operator":
+                    _ = RestartRequestedAsync();
+                    return ("completed", "已请求重启管理程序");
+                case "restart.service":
+                    App.RestartRequested = true;
+                    _ = this.CloseAppAsync();
+                    return ("completed", "已请求重启辅助服务");
+                default:
+                    return ("failed", "未知远程命令");
+            }
+        }
+        catch (Exception ex)
+        {
+            return ("failed", Truncate(ex.Message, 900));
+        }
+    }
+
+    private void ApplyWatermark(
+        string text,
+        string position,
+        double opacity,
+        double size)
+    {
+        WatermarkText.Text = text;
+        WatermarkText.FontSize = Math.Clamp(size, 8, 96);
+        WatermarkText.Opacity = Math.Clamp(opacity / 100, 0.1, 1);
+        WatermarkText.Visibility = text.Length == 0 ? Visibility.Collapsed :
+            Visibility.Visible;
+        WatermarkText.HorizontalAlignment = position is "top-left" or
+            "bottom-left" ? HorizontalAlignment.Left : HorizontalAlignment.Right;
+        WatermarkText.VerticalAlignment = position is "top-left" or
+            "top-right" ? VerticalAlignment.Top : VerticalAlignment.Bottom;
+        RequestAnnotationOverlayCapture();
+    }
+
+    private async Task ShowAnnouncementsAsync(
+        IReadOnlyList<SyncAnnouncement> announcements)
+    {
+        foreach (var announcement in announcements)
+        {
+            if (_windowClosed) return;
+            if (!_seenAnnouncements.Add(announcement.Id)) continue;
+            OperationsStatus.Text =
+                $"{LocalizeOperationalText(announcement.Severity)}通知："
+                + LocalizeOperationalText(announcement.Title);
+            var dialog = new ContentDialog
+            {
+                XamlRoot = RootLayout.XamlRoot,
+                Title = LocalizeOperationalText(announcement.Title),
+                Content = LocalizeOperationalText(announcement.Body),
+                CloseButtonText = Localize("关闭")
+            };
+            _remoteDialogOpen = true;
+            try { await dialog.ShowAsync(); }
+            catch (Exception) when (_windowClosed) { return; }
+            finally { _remoteDialogOpen = false; }
+        }
+    }
+
+    private async Task HandleUpdateAsync(SyncResponse response)
+    {
+        var policy = response.Config.Updates;
+        if (!policy.Enabled) return;
+        if (response.Update is null) return;
+        if (!response.Update.Forced && !policy.AutomaticChecks) return;
+        if (_worker.Running || _worker.Stopping || _remoteDialogOpen) return;
+        if (response.Update.Version == _lastUpdatePrompt) return;
+        if (!response.Update.Forced &&
+            DateTimeOffset.UtcNow - _lastUpdateCheck < TimeSpan.FromHours(policy.IntervalHours)) return;
+        _lastUpdateCheck = DateTimeOffset.UtcNow;
+        _lastUpdatePrompt = response.Update.Version;
+        SaveSettings();
+        await OfferUpdateAsync(ToManifest(response.Update));
+    }
+
+    private static UpdateManifest ToManifest(SyncUpdate update) =>
+        new()
+        {
+            Version = update.Version,
+            Url = update.Url,
+            Sha256 = update.Sha256,
+            Notes = update.Notes ?? ""
+        };
+
+    private async Task<string> WriteDiagnosticsAsync()
+    {
+        var path = Path.Combine(Paths.AppRoot, "remote-diagnostics.json");
+        var payload = new
+        {
+            GeneratedUtc = DateTimeOffset.UtcNow,
+            ClientOperations.Version,
+            OperatingSystem = RuntimeInformation.OSDescription,
+            OperatingSystemVersion = Environment.OSVersion.VersionString,
+            Architecture = RuntimeInformation.OSArchitecture.ToString(),
+            CommercialLicense = _operations?.CommercialLicense ?? false,
+            Channel = _channel,
+            HasOperatorRight = HasOperatorRight(),
+            DriverInstalled = _driverInstalled,
+            MediaKind = _currentMediaKind.ToString(),
+            OutputRunning = _worker.Running,
+            Output = App.Settings.Output.ToString(),
+            PreviewMode = SelectedTag(PreviewModeCombo),
+            _worker.Driver,
+            Fps = Math.Round(_worker.Fps, 2),
+            _worker.Error,
+            _driveStatus = DriverStatus.Text,
+            _immersiveStatus = DriverManager.ImmersiveStatus(),
+            VirtualKeys = RuntimePaths.VirtualCameraKeys(),
+            FolderLines = RuntimePaths.PackageFolders()
+        };
+        await File.WriteAllTextAsync(
+            path,
+            JsonSerializer.Serialize(payload, new JsonSerializerOptions
+            {
+                WriteIndented = true
+            }));
+        return path;
+    }
+
+    private string RunningText() => _worker.Running ? "运行中" :
+        _worker.Stopping ? "正在停止" : "已停止";
+
+    private async Task ReloadCurrentMediaAsync()
+    {
+        if (_currentFile is null) return;
+        await _worker.StopAsync();
+        StatusText.Text = "正在重新加载素材…";
+        ShowPreview();
+        StartOutput();
+    }
+
+    private async Task<(string Result, string Message)> SetRemoteMediaSourceAsync(
+        SyncCommand command)
+    {
+        var kind = TextValue(command, "kind");
+        var path = TextValue(command, "path");
+        var url = TextValue(command, "url");
+        var persist = FlagValue(command, "persist") ?? true;
+        var start = NumberValue(command, "start");
+        if (kind == "camera")
+        {
+            var devices = await CameraCapture.ListDevicesAsync();
+            for (var i = 0; i < devices.Count; i++)
+            {
+                if (devices[i].Id != path) continue;
+                SourceCombo.SelectedIndex = i + 1;
+                return ("completed", "已选择指定摄像头");
+            }
+            return ("failed", "指定摄像头未找到");
+        }
+        if (kind == "screen")
+        {
+            var index = (int?)NumberValue(command, "index");
+            if (index is null)
+                return ("failed", "缺少显示器 index 参数");
+            var displays = GraphicsCaptureSession.IsSupported()
+                ? GraphicsCaptureAdapter.ListDisplays()
+                : DwmCaptureAdapter.ListDisplays();
+            for (var i = 0; i < displays.Count; i++)
+            {
+                if (displays[i].Index != index.Value) continue;
+                SourceCombo.SelectedIndex = displays.Count + i + 1;
+                return ("completed", "已选择指定显示器");
+            }
+            return ("failed", "指定显示器未找到");
+        }
+
+        StorageFile file;
+        string display;
+        if (!string.IsNullOrWhiteSpace(path))
+        {
+            if (!File.Exists(path))
+                return ("failed", "指定素材文件不存在");
+            file = await StorageFile.GetFileFromPathAsync(path);
+            display = file.Name;
+        }
+        else if (!string.IsNullOrWhiteSpace(url))
+        {
+            using var response = await RemoteMediaHttp.GetAsync(
+                url, HttpCompletionOption.ResponseHeadersRead);
+            response.EnsureSuccessStatusCode();
+            var contentType =
+                response.Content.Headers.ContentType?.MediaType ?? "";
+            var extension = contentType switch
+            {
+                "image/png" => ".png",
+                "image/webp" => ".webp",
+                "image/gif" => ".gif",
+                "image/bmp" => ".bmp",
+                "video/mp4" => ".mp4",
+                "video/webm" => ".webm",
+                "video/x-ms-wmv" => ".wmv",
+                "video/x-ms-asf" => ".asf",
+                _ when ImageExtensions.Contains(
+                    Path.GetExtension(url).ToLowerInvariant()) ||
+                VideoExtensions.Contains(
+                    Path.GetExtension(url).ToLowerInvariant()) =>
+                        Path.GetExtension(url).ToLowerInvariant(),
+                _ => throw new InvalidOperationException(
+                    "URL 响应不是支持的图片或视频类型")
+            };
+            file = await DownloadsFolder
+                .CreateFileAsync($"QVCam-remote-{Guid.NewGuid():N}{extension}",
+                    CreationCollisionOption.ReplaceExisting);
+            await using var output = await file.OpenStreamForWriteAsync();
+            await response.Content.CopyToAsync(output);
+            display = url;
+        }
+        else
+        {
+            return ("failed", "缺少 path 或 url 参数");
+        }
+
+        var kindValue = file.FileType.ToLowerInvariant();
+        var isImage = ImageExtensions.Contains(kindValue);
+        var isVideo = VideoExtensions.Contains(kindValue);
+        if (!isImage && !isVideo)
+            return ("failed", "指定素材不是支持的图片或视频类型");
+
+        _currentFile = file;
+        _pendingVideoFile = file;
+        _isImage = isImage;
+        _isDrawing = false;
+        _textPlacementMode = false;
+        _activeStroke = null;
+        AnnotateToggle.IsChecked = false;
+        MoveToggle.IsChecked = false;
+        Output.SelectedIndex = isImage
+            ? Output.SelectedIndex == 3 ? 0 : Output.SelectedIndex
+            : Output.SelectedIndex is 0 or 1 or 3 ? 2 : Output.SelectedIndex;
+        App.Settings.Output = CurrentOutputMode();
+        UpdateAnnotationControls();
+        if (isImage)
+        {
+            _currentMediaKind = MediaKind.Image;
+            _currentImages = [file];
+            ShowPreview();
+        }
+        else
+        {
+            _currentMediaKind = MediaKind.Video;
+            _currentImages = [];
+            ShowPreview();
+        }
+        if (persist)
+        {
+            App.Settings.LastKind = _currentMediaKind;
+            App.Settings.LastPath = file.Path;
+            SaveSettings();
+        }
+        if (start is not null && isImage)
+            SequenceStart.Value = Math.Clamp(
+                start.Value,
+                SequenceStart.Minimum,
+                SequenceStart.Maximum);
+        StartOutput();
+        return ("completed", $"已远程选择素材：{display}");
+    }
+
+    private static string TextValue(SyncCommand command, string key) =>
+        command.Payload.TryGetValue(key, out var value) &&
+        value.ValueKind == JsonValueKind.String
+            ? value.GetString() ?? ""
+            : "";
+
+    private static bool? FlagValue(SyncCommand command, string key) =>
+        command.Payload.TryGetValue(key, out var value) &&
+        value.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? value.GetBoolean()
+            : null;
+
+    private static double? NumberValue(SyncCommand command, string key) =>
+        command.Payload.TryGetValue(key, out var value) &&
+        value.ValueKind == JsonValueKind.Number
+            ? value.GetDouble()
+            : null;
+
+    private static string Truncate(string value, int max) =>
+        value.Length <= max ? value : value[..max];
+
+    private void ApplyAdvertisement()
+    {
+        var advertisement = _operations?.Config.Banner;
+        var active = advertisement is not null &&
+            advertisement.IsActive(DateTimeOffset.UtcNow,
+                ClientOperations.CountryCode);
+        AdvertisementBar.Visibility = active
+            ? Visibility.Visible : Visibility.Collapsed;
+        if (!active) return;
+        AdvertisementTitle.Text = advertisement!.Title;
+        AdvertisementBody.Text = advertisement.Body;
+        AdvertisementLink.Visibility = advertisement.Link.Length > 0
+            ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private async Task ShowAdvertisementPopupAsync()
+    {
+        var request = _sync?.Popup;
+        if (request is null ||
+            !ShouldShowRemotePopup("commercial", request.Id, request.CooldownHours))
+            return;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootLayout.XamlRoot,
+            Title = request.Title,
+            Content = request.Body,
+            CloseButtonText = Localize("关闭"),
+            PrimaryButtonText = request.Link.Length > 0 ? Localize("查看详情") : ""
+        };
+        _remoteDialogOpen = true;
+        try
+        {
+            var result = await dialog.ShowAsync();
+            RecordRemotePopup("commercial", request.Id);
+            if (result == ContentDialogResult.Primary)
+                await OpenAdvertisementAsync(request.Link);
+        }
+        catch (Exception) when (_windowClosed) { }
+        finally { _remoteDialogOpen = false; }
+    }
+
+    private async Task OfferUpdateAsync(UpdateManifest manifest)
+    {
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootLayout.XamlRoot,
+            Title = Localize("发现新版本"),
+            Content = $"{Localize("当前版本")} {RemoteServices.CurrentVersion()}，{Localize("最新版本")} {manifest.Version}。\n\n校验值：{manifest.Sha256}\n\n{manifest.Notes}",
+            PrimaryButtonText = Localize("下载并安装"),
+            CloseButtonText = Localize("稍后")
+        };
+        _remoteDialogOpen = true;
+        try
+        {
+            var result = await dialog.ShowAsync();
+            if (result != ContentDialogResult.Primary) return;
+        }
+        catch (Exception) when (_windowClosed) { return; }
+        finally { _remoteDialogOpen = false; }
+        var progress = new Progress<long>(bytes => OperationsStatus.Text = $"已下载 {bytes / 1_048_576} MB");
+        var package = await RemoteServices.DownloadUpdateAsync(manifest, progress);
+        OperationsStatus.Text = "已校验 SHA-256，正在安装...";
+        RemoteServices.LaunchInstaller(package);
+        App.RestartRequested = false;
+        await Task.Delay(500);
+        CloseApp();
+    }
+
+    private async void AdvertisementLink_Click(object sender,
+        RoutedEventArgs e)
+    {
+        try
+        {
+            if (_operations is not null) await OpenAdvertisementAsync(_operations.Config.Banner.Link);
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = "广告链接打开失败：" + ex.Message;
+            App.Log("Advertisement", ex.ToString());
+        }
+    }
+
+    private async void VisitWebsite_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            await Launcher.LaunchUriAsync(
+                new Uri(ClientOperations.ServiceUrl));
+        }
+        catch (Exception ex)
+        {
+            StatusText.Text = Localize("访问失败") + "：" + ex.Message;
+            App.Log("VisitWebsite", ex.ToString());
+        }
+    }
+
+    private static async Task OpenAdvertisementAsync(string link)
+    {
+        var advertisementUri = new Uri(link);
+        var scheme = advertisementUri.Scheme.ToLowerInvariant();
+        if (scheme is not ("https" or "msteams"))
+            throw new InvalidOperationException("只允许打开 HTTPS 或 Teams 链接");
+        var launched = await Launcher.LaunchUriAsync(advertisementUri);
+        if (launched) return;
+        if (scheme != "https") throw new InvalidOperationException("目标链接未注册可处理应用");
+    }
+
+    private static string SettingsPath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "TelsaTix", "settings.json");
+    private string _channel = "stable";
+    private string _installId = "";
+    private string _lastUpdatePrompt = "";
+    private readonly HashSet<int> _seenAnnouncements = [];
+    private Dictionary<string, DateTimeOffset> _popupHistory = [];
+    private readonly List<SyncAck> _pendingAcks = [];
+    private readonly CancellationTokenSource _operationsCancellation = new();
+    private readonly StreamWorker _worker = new();
+    private List<StorageFile> _currentImages = [];
+    private readonly Stack<FrameworkElement> _annotationUndo = new();
+    private bool _initializing = true;
+    private readonly Stopwatch _previewCarouselClock = new();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        SystemBackdrop = new MicaBackdrop();
+        Title = "QVCam Studio · Virtual Camera";
+        AppWindow.Resize(new global::Windows.Graphics.SizeInt32(1100, 760));
+        try
+        {
+            AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "app.ico"));
+        }
+        catch { }
+        PreviewZoomSlider.ValueChanged += (_, _) =>
+        {
+            ApplyPreviewZoom();
+            _worker.SetZoom(PreviewZoomSlider.Value);
+        };
+        ApplyPreviewZoom();
+        ApplyPreviewMode();
+        _previewCarouselTimer = DispatcherQueue.CreateTimer();
+        _previewCarouselTimer.Interval = TimeSpan.FromMilliseconds(100);
+        _previewCarouselTimer.Tick += (_, _) => TickPreviewCarousel();
+        _worker.StatusChanged += text => DispatcherQueue.TryEnqueue(() => StatusText.Text = Localize(text));
+        _worker.StateChanged += () => DispatcherQueue.TryEnqueue(ApplyOutputControls);
+        var statsTimer = DispatcherQueue.CreateTimer();
+        statsTimer.Interval = TimeSpan.FromMilliseconds(500);
+        statsTimer.Tick += (_, _) => ApplyOutputControls();
+        statsTimer.Start();
+        LoadSettings();
+        _initializing = false;
+        SaveSettings();
+        RefreshDriverStatus();
+        StartOperations();
+        Closed += async (_, _) =>
+        {
+            await _worker.StopAsync();
+            _worker.Dispose();
+            SaveSettings();
+        };
+    }
+
+    private void ApplyOutputControls()
+    {
+        var running = _worker.Running;
+        var stopping = _worker.Stopping;
+        StartButton.IsEnabled = !running && !stopping;
+        StopButton.IsEnabled = running && !stopping;
+        HeaderStateText.Text = Localize(stopping ? "正在停止输出" : running ? "输出中" : "就绪");
+        HeaderStateDot.Fill = new SolidColorBrush(running
+            ? global::Windows.UI.Color.FromArgb(255, 0x35, 0xA8, 0x6F)
+            : global::Windows.UI.Color.FromArgb(255, 0x70, 0xD6, 0xA2));
+        FrameCounter.Text = running ? $"{_worker.Frames} 帧 · {_worker.Fps:F1} FPS · 滤镜取帧 {_worker.WantSignals}" : "";
+    }
+}
