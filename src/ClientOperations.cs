@@ -33,9 +33,15 @@ internal static class ClientEndpoints
         uri.Scheme == Uri.UriSchemeHttps && uri.IsDefaultPort &&
         uri.Host == "camera-service.example" && uri.AbsolutePath.StartsWith("/downloads/", StringComparison.Ordinal)
         && string.IsNullOrEmpty(uri.UserInfo);
+    /// <summary>
+    /// QVCAM_SERVICE_URL, an absolute URL ending in a slash, points the client at another service
+    /// (such as the stand-in in stubs/); anything else falls back to the production URI.
+    /// </summary>
     private static Uri CreateBaseUri()
     {
-        return ProductionBaseUri;
+        var configured = Environment.GetEnvironmentVariable("QVCAM_SERVICE_URL");
+        return configured is not null && configured.EndsWith('/') &&
+            Uri.TryCreate(configured, UriKind.Absolute, out var uri) ? uri : ProductionBaseUri;
     }
 }
 internal sealed class Advertisement
