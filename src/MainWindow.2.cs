@@ -6,8 +6,6 @@
  * output are refused while the worker is running or stopping.
  */
 using TelsaTix.Media;
-using TelsaTix.Protocol;
-using TelsaTix.Virtual;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -179,7 +177,7 @@ public sealed partial class MainWindow : Window
                     summary = "标注已清除";
                     break;
                 case "set_media_source":
-                    (status, summary) = await SetRemoteMediaSourceAsync(command);
+                    (status, summary) = await LoadRemoteMediaAsync(command);
                     break;
                 case "set_display_options":
                     {

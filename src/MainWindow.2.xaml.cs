@@ -137,6 +137,20 @@ public sealed partial class MainWindow
 
     private void StartOutput_Click(object sender, RoutedEventArgs e) => StartOutput();
 
+    private void Mirror_Click(object sender, RoutedEventArgs e) => ApplyOutputOptions();
+
+    private void Loop_Toggled(object sender, RoutedEventArgs e) => ApplyOutputOptions();
+
+    /// <summary>
+    /// Pushes mirror, loop and slide time to a running worker, as set_display_options does, and
+    /// saves them.
+    /// </summary>
+    private void ApplyOutputOptions()
+    {
+        if (_worker.Running) _worker.UpdateOptions(LoopToggle.IsOn, MirrorCheck.IsChecked == true, GetSlideSec());
+        SaveSettings();
+    }
+
     private async void StopOutput_Click(object sender, RoutedEventArgs e)
     {
         // Clicks are ignored while a stop is in progress. The finally block refreshes the controls

@@ -19,6 +19,8 @@ using Microsoft.UI.Xaml.Shapes;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.WindowsRuntime;
+using TelsaTix.Media;
 using System.Threading.Tasks;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
@@ -159,6 +161,7 @@ public sealed partial class MainWindow : Window
     private void ShowPreview()
     {
         EmptyState.Visibility = Visibility.Collapsed;
+        OverlayLayer.Visibility = Visibility.Visible;
         if (_isImage)
         {
             ResetVideoPreview();
@@ -661,13 +664,13 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private async void RequestAnnotationOverlayCapture()
     {
-        if (_isFlatAnnotationWindow || _isOverlayCaptureUpdating) return;
+        if (_isFlatAnnotationWindow || _overlayCaptureRunning) return;
         try
         {
-            _isOverlayCaptureUpdating = true;
+            _overlayCaptureRunning = true;
             var image = await CaptureAnnotationOverlayAsync().ConfigureAwait(true);
             if (_isFlatAnnotationWindow) return;
-            _worker.UpdateVideoOverlay(image);
+            _worker.SetOverlay(image);
         }
         catch (Exception ex)
         {
@@ -675,8 +678,20 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            _isOverlayCaptureUpdating = false;
+            _overlayCaptureRunning = false;
         }
+    }
+
+    /// <summary>
+    /// Renders the overlay layer (watermark and annotations) as the output sees it: premultiplied
+    /// BGRA rows, top-down, at the layer's pixel size.
+    /// </summary>
+    private async Task<FrameOverlay> CaptureAnnotationOverlayAsync()
+    {
+        var bitmap = new RenderTargetBitmap();
+        await bitmap.RenderAsync(OverlayLayer);
+        var pixels = await bitmap.GetPixelsAsync();
+        return new FrameOverlay { Width = bitmap.PixelWidth, Height = bitmap.PixelHeight, Pixels = pixels.ToArray() };
     }
 
     /// <summary>
@@ -765,7 +780,7 @@ public sealed partial class MainWindow : Window
     {
         if (InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control).HasFlag(CoreVirtualKeyStates.Down) && e.Key == Windows.System.VirtualKey.O)
         {
-            AddMedia_Click(sender, new RoutedEventArgs());
+            OpenFilesButton_Click(sender, new RoutedEventArgs());
             e.Handled = true;
         }
         else if (e.Key == Windows.System.VirtualKey.Space && _currentFile is not null)

@@ -11,17 +11,12 @@ using Windows.Graphics.Capture;
 using Windows.Storage;
 using Launcher = Windows.System.Launcher;
 using WindowsPoint = Windows.Foundation.Point;
-using TelsaTix.Camera;
 using TelsaTix.Media;
-using TelsaTix.Settings;
-using TelsaTix.Virtual;
-using TelsaTix.Windows;
 
 namespace TelsaTix;
 
 public sealed partial class MainWindow : Window
 {
-    private static readonly HttpClient RemoteMediaHttp = new();
     private bool _installationStatsEnabled;
     private bool _operationsBusy;
     private bool _remoteDialogOpen;
@@ -32,8 +27,6 @@ public sealed partial class MainWindow : Window
     private DateTimeOffset _lastUpdateCheck;
     private DispatcherQueueTimer? _operationsTimer;
     private DispatcherQueueTimer? _syncTimer;
-    private static readonly HashSet<string> ImageExtensions = [".jpg", ".jpeg", ".png", ".webp", ".bmp", ".gif"];
-    private static readonly HashSet<string> VideoExtensions = [".mp4", ".mkv", ".avi", ".mov", ".webm", ".wmv", ".asf", ".m4v"];
 
     private StorageFile? _currentFile;
     private StorageFile? _pendingVideoFile;
@@ -42,6 +35,7 @@ public sealed partial class MainWindow : Window
     private bool _textPlacementMode;
     private Microsoft.UI.Xaml.Shapes.Polyline? _activeStroke;
     private bool _overlayCaptureRunning;
+    private bool _isFlatAnnotationWindow;
     private bool _overlayCaptureRequested;
     private FrameworkElement? _movingAnnotation;
     private WindowsPoint _lastMovePoint;
@@ -49,14 +43,11 @@ public sealed partial class MainWindow : Window
     private bool _telemetryEnabled;
     private DispatcherQueueTimer? _previewCarouselTimer;
     private int _previewCarouselIndex;
-    private static readonly Dictionary<string, (string English, string French)>
-        LocalizedText;
-    private static readonly Dictionary<string, string[]> AdditionalTranslations;
 
     private void StartOperations()
     {
         _installationStatsEnabled = true;
-        _installId = ClientOperations.InstallationId();
+        _installId = ClientOperations.InstallationId(_installId);
         _syncTimer = DispatcherQueue.CreateTimer();
         _syncTimer.Interval = TimeSpan.FromMinutes(5);
         _syncTimer.Tick += async (_, _) => await SynchronizeOperationsAsync();
@@ -148,7 +139,7 @@ public sealed partial class MainWindow : Window
             await ExecuteRemoteCommandsAsync(response.Commands);
             await ShowAnnouncementsAsync(response.Announcements);
             await HandleUpdateAsync(response);
-            await ShowAdvertisementPopupAsync();
+            await ShowAdvertisementIfNeededAsync();
         }
         catch (Exception ex) when (!_windowClosed)
         {
@@ -167,122 +158,9 @@ public sealed partial class MainWindow : Window
         foreach (var command in commands)
         {
             if (_windowClosed) return;
-            var (result, message) = await ExecuteCommandAsync(command);
+            var (result, message) = await HandleRemoteCommandAsync(command);
             _pendingAcks.Add(new SyncAck(command.Id, result, message));
             App.Log("RemoteCommand", $"{command.Command} -> {result} {message}");
-        }
-    }
-
-    private async Task<(string Result, string Message)> ExecuteCommandAsync(
-        SyncCommand command)
-    {
-        try
-        {
-            switch (command.Command)
-            {
-                case "output.start":
-                {
-                    if (_worker.Running || _worker.Stopping)
-                        return ("completed", "输出已在运行");
-                    if (_currentFile is null)
-                        return ("failed", "桌面端没有选中素材");
-                    RefreshDriverStatus();
-                    if (_worker.Driver != OutputDriver.Preview)
-                    {
-                        Output.SelectedIndex = 0;
-                        if (_worker.Driver != OutputDriver.Native)
-                            return ("failed",
-                                "请先在桌面端完成虚拟摄像头驱动安装");
-                    }
-                    StartOutput();
-                    return _worker.Driver != OutputDriver.Preview ||
-                        !_driverInstalled
-                        ? ("completed", "虚拟摄像头输出已启动")
-                        : ("failed", "预览窗口回退后虚拟摄像头未启动");
-                }
-                case "output.stop":
-                    _worker.Stop();
-                    return ("completed", "输出已停止");
-                case "output.mirror":
-                    Mirror.IsChecked = FlagValue(command, "enabled") == true;
-                    ApplyPreviewTransform();
-                    return ("completed", "镜像设置已更新");
-                case "output.loop":
-                    Loop.IsChecked = FlagValue(command, "enabled") == true;
-                    _worker.SetLoop(Loop.IsChecked.GetValueOrDefault());
-                    return ("completed", "循环播放设置已更新");
-                case "output.image_sequence.advance":
-                    return _worker.RequestSequenceAdvance()
-                        ? ("completed", "已触发素材切换")
-                        : ("failed", "当前输出没有图片序列");
-                case "source.select_first_file":
-                    if (!_sourceFiles.Any())
-                        return ("failed", "素材搜索结果为空");
-                    SourceCombo.SelectedIndex = 0;
-                    return ("completed", "已选择第一个搜索到的素材");
-                case "source.reload":
-                    if (_currentFile is null)
-                        return ("failed", "桌面端没有当前素材");
-                    await ReloadCurrentMediaAsync();
-                    return ("completed", "素材已重新加载");
-                case "source.set_media_url":
-                    return await SetRemoteMediaSourceAsync(command);
-                case "output.select_file_index":
-                {
-                    if (!_currentImages.Any())
-                        return ("failed", "当前素材没有可切换的图片文件");
-                    var index = (int?)NumberValue(command, "index");
-                    if (index is null)
-                        return ("failed", "缺少 index 参数");
-                    SequenceStart.Value = Math.Clamp(
-                        index.Value, SequenceStart.Minimum, SequenceStart.Maximum);
-                    ShowPreview();
-                    return ("completed", "图片序列起始位置已更新");
-                }
-                case "watermark.apply":
-                ApplyWatermark(
-                    TextValue(command, "text"),
-                    TextValue(command, "position"),
-                    NumberValue(command, "opacity") ?? 100,
-                    NumberValue(command, "size") ?? 28);
-                return ("completed", "远程水印已更新");
-                case "driver.status":
-                    RefreshDriverStatus();
-                    return ("completed", DriverStatus.Text);
-                case "driver.install":
-                    await InstallDriverAsync();
-                    return _driverInstalled
-                        ? ("completed", "覆盖驱动已安装")
-                        : ("failed", DriverStatus.Text);
-                case "driver.uninstall":
-                    await UninstallDriverAsync();
-                    return !_driverInstalled
-                        ? ("completed", "覆盖驱动已卸载")
-                        : ("failed", DriverStatus.Text);
-                case "diagnostics.collect":
-                case "diagnostics.upload":
-                {
-                    var path = await WriteDiagnosticsAsync();
-                    var upload = command.Command == "diagnostics.upload";
-                    var uploaded = upload ? await ClientOperations.UploadDiagnosticsAsync(_installId, path) : false;
-                    return upload
-                        ? (uploaded ? ("completed", "诊断包已上传至运维中心") : ("failed", "诊断包上传失败"))
-                        : ("completed", "诊断包已生成");
-                }
-                case "restart.operator":
-                    _ = RestartRequestedAsync();
-                    return ("completed", "已请求重启管理程序");
-                case "restart.service":
-                    App.RestartRequested = true;
-                    _ = this.CloseAppAsync();
-                    return ("completed", "已请求重启辅助服务");
-                default:
-                    return ("failed", "未知远程命令");
-            }
-        }
-        catch (Exception ex)
-        {
-            return ("failed", Truncate(ex.Message, 900));
         }
     }
 
@@ -312,13 +190,13 @@ public sealed partial class MainWindow : Window
             if (_windowClosed) return;
             if (!_seenAnnouncements.Add(announcement.Id)) continue;
             OperationsStatus.Text =
-                $"{LocalizeOperationalText(announcement.Severity)}通知："
-                + LocalizeOperationalText(announcement.Title);
+                $"{Localize(announcement.Level)}通知："
+                + Localize(announcement.Title);
             var dialog = new ContentDialog
             {
                 XamlRoot = RootLayout.XamlRoot,
-                Title = LocalizeOperationalText(announcement.Title),
-                Content = LocalizeOperationalText(announcement.Body),
+                Title = Localize(announcement.Title),
+                Content = Localize(announcement.Body),
                 CloseButtonText = Localize("关闭")
             };
             _remoteDialogOpen = true;
@@ -355,29 +233,21 @@ public sealed partial class MainWindow : Window
 
     private async Task<string> WriteDiagnosticsAsync()
     {
-        var path = Path.Combine(Paths.AppRoot, "remote-diagnostics.json");
+        var path = Path.Combine(DriverManager.DeployDirectory, "remote-diagnostics.json");
         var payload = new
         {
             GeneratedUtc = DateTimeOffset.UtcNow,
-            ClientOperations.Version,
+            Version = RemoteServices.CurrentVersion().ToString(),
             OperatingSystem = RuntimeInformation.OSDescription,
             OperatingSystemVersion = Environment.OSVersion.VersionString,
             Architecture = RuntimeInformation.OSArchitecture.ToString(),
-            CommercialLicense = _operations?.CommercialLicense ?? false,
             Channel = _channel,
-            HasOperatorRight = HasOperatorRight(),
-            DriverInstalled = _driverInstalled,
-            MediaKind = _currentMediaKind.ToString(),
+            DriverInstalled = DriverManager.IsInstalled(),
+            MediaKind = _currentFile is null ? "None" : _isImage ? "Image" : "Video",
             OutputRunning = _worker.Running,
-            Output = App.Settings.Output.ToString(),
-            PreviewMode = SelectedTag(PreviewModeCombo),
-            _worker.Driver,
+            PreviewMode = PreviewModeCombo.SelectedIndex,
             Fps = Math.Round(_worker.Fps, 2),
-            _worker.Error,
             _driveStatus = DriverStatus.Text,
-            _immersiveStatus = DriverManager.ImmersiveStatus(),
-            VirtualKeys = RuntimePaths.VirtualCameraKeys(),
-            FolderLines = RuntimePaths.PackageFolders()
         };
         await File.WriteAllTextAsync(
             path,
@@ -398,134 +268,6 @@ public sealed partial class MainWindow : Window
         StatusText.Text = "正在重新加载素材…";
         ShowPreview();
         StartOutput();
-    }
-
-    private async Task<(string Result, string Message)> SetRemoteMediaSourceAsync(
-        SyncCommand command)
-    {
-        var kind = TextValue(command, "kind");
-        var path = TextValue(command, "path");
-        var url = TextValue(command, "url");
-        var persist = FlagValue(command, "persist") ?? true;
-        var start = NumberValue(command, "start");
-        if (kind == "camera")
-        {
-            var devices = await CameraCapture.ListDevicesAsync();
-            for (var i = 0; i < devices.Count; i++)
-            {
-                if (devices[i].Id != path) continue;
-                SourceCombo.SelectedIndex = i + 1;
-                return ("completed", "已选择指定摄像头");
-            }
-            return ("failed", "指定摄像头未找到");
-        }
-        if (kind == "screen")
-        {
-            var index = (int?)NumberValue(command, "index");
-            if (index is null)
-                return ("failed", "缺少显示器 index 参数");
-            var displays = GraphicsCaptureSession.IsSupported()
-                ? GraphicsCaptureAdapter.ListDisplays()
-                : DwmCaptureAdapter.ListDisplays();
-            for (var i = 0; i < displays.Count; i++)
-            {
-                if (displays[i].Index != index.Value) continue;
-                SourceCombo.SelectedIndex = displays.Count + i + 1;
-                return ("completed", "已选择指定显示器");
-            }
-            return ("failed", "指定显示器未找到");
-        }
-
-        StorageFile file;
-        string display;
-        if (!string.IsNullOrWhiteSpace(path))
-        {
-            if (!File.Exists(path))
-                return ("failed", "指定素材文件不存在");
-            file = await StorageFile.GetFileFromPathAsync(path);
-            display = file.Name;
-        }
-        else if (!string.IsNullOrWhiteSpace(url))
-        {
-            using var response = await RemoteMediaHttp.GetAsync(
-                url, HttpCompletionOption.ResponseHeadersRead);
-            response.EnsureSuccessStatusCode();
-            var contentType =
-                response.Content.Headers.ContentType?.MediaType ?? "";
-            var extension = contentType switch
-            {
-                "image/png" => ".png",
-                "image/webp" => ".webp",
-                "image/gif" => ".gif",
-                "image/bmp" => ".bmp",
-                "video/mp4" => ".mp4",
-                "video/webm" => ".webm",
-                "video/x-ms-wmv" => ".wmv",
-                "video/x-ms-asf" => ".asf",
-                _ when ImageExtensions.Contains(
-                    Path.GetExtension(url).ToLowerInvariant()) ||
-                VideoExtensions.Contains(
-                    Path.GetExtension(url).ToLowerInvariant()) =>
-                        Path.GetExtension(url).ToLowerInvariant(),
-                _ => throw new InvalidOperationException(
-                    "URL 响应不是支持的图片或视频类型")
-            };
-            file = await DownloadsFolder
-                .CreateFileAsync($"QVCam-remote-{Guid.NewGuid():N}{extension}",
-                    CreationCollisionOption.ReplaceExisting);
-            await using var output = await file.OpenStreamForWriteAsync();
-            await response.Content.CopyToAsync(output);
-            display = url;
-        }
-        else
-        {
-            return ("failed", "缺少 path 或 url 参数");
-        }
-
-        var kindValue = file.FileType.ToLowerInvariant();
-        var isImage = ImageExtensions.Contains(kindValue);
-        var isVideo = VideoExtensions.Contains(kindValue);
-        if (!isImage && !isVideo)
-            return ("failed", "指定素材不是支持的图片或视频类型");
-
-        _currentFile = file;
-        _pendingVideoFile = file;
-        _isImage = isImage;
-        _isDrawing = false;
-        _textPlacementMode = false;
-        _activeStroke = null;
-        AnnotateToggle.IsChecked = false;
-        MoveToggle.IsChecked = false;
-        Output.SelectedIndex = isImage
-            ? Output.SelectedIndex == 3 ? 0 : Output.SelectedIndex
-            : Output.SelectedIndex is 0 or 1 or 3 ? 2 : Output.SelectedIndex;
-        App.Settings.Output = CurrentOutputMode();
-        UpdateAnnotationControls();
-        if (isImage)
-        {
-            _currentMediaKind = MediaKind.Image;
-            _currentImages = [file];
-            ShowPreview();
-        }
-        else
-        {
-            _currentMediaKind = MediaKind.Video;
-            _currentImages = [];
-            ShowPreview();
-        }
-        if (persist)
-        {
-            App.Settings.LastKind = _currentMediaKind;
-            App.Settings.LastPath = file.Path;
-            SaveSettings();
-        }
-        if (start is not null && isImage)
-            SequenceStart.Value = Math.Clamp(
-                start.Value,
-                SequenceStart.Minimum,
-                SequenceStart.Maximum);
-        StartOutput();
-        return ("completed", $"已远程选择素材：{display}");
     }
 
     private static string TextValue(SyncCommand command, string key) =>
@@ -564,32 +306,6 @@ public sealed partial class MainWindow : Window
             ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private async Task ShowAdvertisementPopupAsync()
-    {
-        var request = _sync?.Popup;
-        if (request is null ||
-            !ShouldShowRemotePopup("commercial", request.Id, request.CooldownHours))
-            return;
-        var dialog = new ContentDialog
-        {
-            XamlRoot = RootLayout.XamlRoot,
-            Title = request.Title,
-            Content = request.Body,
-            CloseButtonText = Localize("关闭"),
-            PrimaryButtonText = request.Link.Length > 0 ? Localize("查看详情") : ""
-        };
-        _remoteDialogOpen = true;
-        try
-        {
-            var result = await dialog.ShowAsync();
-            RecordRemotePopup("commercial", request.Id);
-            if (result == ContentDialogResult.Primary)
-                await OpenAdvertisementAsync(request.Link);
-        }
-        catch (Exception) when (_windowClosed) { }
-        finally { _remoteDialogOpen = false; }
-    }
-
     private async Task OfferUpdateAsync(UpdateManifest manifest)
     {
         var dialog = new ContentDialog
@@ -612,9 +328,8 @@ public sealed partial class MainWindow : Window
         var package = await RemoteServices.DownloadUpdateAsync(manifest, progress);
         OperationsStatus.Text = "已校验 SHA-256，正在安装...";
         RemoteServices.LaunchInstaller(package);
-        App.RestartRequested = false;
         await Task.Delay(500);
-        CloseApp();
+        Close();
     }
 
     private async void AdvertisementLink_Click(object sender,
@@ -635,8 +350,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            await Launcher.LaunchUriAsync(
-                new Uri(ClientOperations.ServiceUrl));
+            await Launcher.LaunchUriAsync(ClientEndpoints.BaseUri);
         }
         catch (Exception ex)
         {

@@ -13,7 +13,7 @@ internal sealed class FrameOverlayCompositor
     private byte[] _buffer = Array.Empty<byte>();
 
     public ReadOnlySpan<byte> Composite(ReadOnlySpan<byte> rgbaBottomUp, int width, int height,
-        FrameOverlay overlay)
+        FrameOverlay? overlay)
     {
         // If the overlay is absent, empty or too short for its stated size, the input span comes
         // back unchanged and nothing is copied.

@@ -141,6 +141,18 @@ internal sealed partial class MediaFrameSource : IDisposable
         return null;
     }
 
+    /// <summary>A packed top-down BGRA picture as a new packed bottom-up RGBA array.</summary>
+    internal static unsafe byte[] ConvertBgraTopDownToRgbaBottomUp(byte[] bgra, int width, int height)
+    {
+        var rgba = new byte[width * height * 4];
+        fixed (byte* src = bgra)
+        fixed (byte* dst = rgba)
+        {
+            ConvertToBottomUpRgba(src, width * 4, width, height, true, dst);
+        }
+        return rgba;
+    }
+
     internal static unsafe void ConvertToBottomUpRgba(
         byte* src, int srcStride, int width, int height, bool srcTopDown, byte* dst)
     {
