@@ -20,9 +20,12 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
+using TelsaTix.Media;
+using Windows.Graphics.Capture;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.System;
+using WinRT.Interop;
 using WinBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using WinColors = Microsoft.UI.Colors;
 
@@ -136,6 +139,74 @@ public sealed partial class MainWindow
     }
 
     private void StartOutput_Click(object sender, RoutedEventArgs e) => StartOutput();
+
+    private async void PickCamera_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CanStartLiveSource()) return;
+        try
+        {
+            StatusText.Text = "正在打开摄像头…";
+            // Opening blocks until the camera streams, so it runs off the UI thread.
+            var source = await Task.Run(MediaFrameSource.OpenCamera);
+            StartLiveSource(source, "摄像头", "摄像头 · 实时输出到摄像头设备");
+        }
+        catch (Exception ex)
+        {
+            App.Log("Camera", ex.ToString());
+            StatusText.Text = "摄像头打开失败：" + ex.Message;
+        }
+    }
+
+    private async void PickWindow_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CanStartLiveSource()) return;
+        try
+        {
+            // Like the file picker, the capture picker needs this window as its owner.
+            var picker = new GraphicsCapturePicker();
+            InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+            var item = await picker.PickSingleItemAsync();
+            // A cancelled pick changes nothing.
+            if (item is null) return;
+            var source = await Task.Run(() => MediaFrameSource.OpenWindow(item));
+            StartLiveSource(source, item.DisplayName, "窗口 · 实时输出到摄像头设备");
+        }
+        catch (Exception ex)
+        {
+            App.Log("WindowCapture", ex.ToString());
+            StatusText.Text = "窗口捕获失败：" + ex.Message;
+        }
+    }
+
+    /// <summary>The same refusals as StartOutput, for a camera or window source.</summary>
+    private bool CanStartLiveSource()
+    {
+        if (_worker.Stopping)
+        {
+            StatusText.Text = "正在停止上一轮输出，请稍候";
+            return false;
+        }
+        if (!DriverManager.IsInstalled())
+        {
+            StatusText.Text = "虚拟摄像头驱动未安装，请先安装驱动";
+            return false;
+        }
+        return true;
+    }
+
+    private void StartLiveSource(MediaFrameSource source, string title, string subtitle)
+    {
+        if (!_worker.StartLive(source, MirrorCheck.IsChecked == true, PreviewZoomSlider.Value))
+        {
+            source.Dispose();
+            ApplyOutputControls();
+            return;
+        }
+        ApplyOutputControls();
+        NowPlayingTitle.Text = title;
+        NowPlayingSubtitle.Text = subtitle;
+        StatusText.Text = "正在输出" + title + " · 对方软件里选择「Unity Video Capture」";
+    }
 
     private void Mirror_Click(object sender, RoutedEventArgs e) => ApplyOutputOptions();
 

@@ -138,7 +138,7 @@ internal sealed partial class MediaFrameSource : IDisposable
         }
 
         // 视频由 VideoFrameSource 自己驱动,此处不处理。
-        return null;
+        return _stopLive is not null ? ReadLiveFrame(out timestamp100ns) : null;
     }
 
     /// <summary>A packed top-down BGRA picture as a new packed bottom-up RGBA array.</summary>
@@ -185,5 +185,6 @@ internal sealed partial class MediaFrameSource : IDisposable
     public void Dispose()
     {
         _imagePixels = null;
+        StopLive();
     }
 }

@@ -64,6 +64,7 @@ internal sealed class StreamWorker : IDisposable
     public bool Start(string? videoPath, string[]? imagePaths, bool loop, bool mirror, int slideSec,
         double zoom = 1.0)
     {
+        MediaFrameSource? replaced;
         lock (_gate)
         {
             // Refused while _stopping is set, which StopAsync leaves true for as long as the old
@@ -77,6 +78,7 @@ internal sealed class StreamWorker : IDisposable
             // The higher Version is what tells the running thread to release its current sources
             // and load the new paths. Slide time and zoom are clamped here the same way as in the
             // setters.
+            replaced = _job.Live;
             _job = new Job
             {
                 VideoPaths = videoPath != null ? [videoPath] : Array.Empty<string>(),
@@ -104,6 +106,52 @@ internal sealed class StreamWorker : IDisposable
             }
         }
 
+        // A replaced live source is stopped here (off the caller's thread) even if the thread never
+        // got to it; the thread's own Dispose of it is then an empty second call.
+        if (replaced is not null) _ = Task.Run(replaced.Dispose);
+        StateChanged?.Invoke();
+        return true;
+    }
+
+    /// <summary>
+    /// Starts output from a live source (camera or window), which the worker owns from now on and
+    /// disposes when the job changes or the thread ends. On false the caller keeps it.
+    /// </summary>
+    public bool StartLive(MediaFrameSource source, bool mirror, double zoom = 1.0)
+    {
+        MediaFrameSource? replaced;
+        lock (_gate)
+        {
+            if (_stopping)
+            {
+                StatusChanged?.Invoke("正在停止上一轮输出，请稍候");
+                return false;
+            }
+
+            replaced = _job.Live;
+            _job = new Job
+            {
+                Live = source,
+                Mirror = mirror,
+                Zoom = Math.Clamp(zoom, 0.5, 2.0),
+                Version = _job.Version + 1
+            };
+
+            Signature = $"live|{mirror}";
+            _stop = false;
+            _frames = 0;
+            _clock.Restart();
+            _running = true;
+            _stopping = false;
+
+            if (_thread is not { IsAlive: true })
+            {
+                _thread = new Thread(ThreadMain) { IsBackground = true, Name = "VirtualCameraStream" };
+                _thread.Start();
+            }
+        }
+
+        if (replaced is not null) _ = Task.Run(replaced.Dispose);
         StateChanged?.Invoke();
         return true;
     }
@@ -146,9 +194,11 @@ internal sealed class StreamWorker : IDisposable
     public Task StopAsync()
     {
         Thread? thread;
+        MediaFrameSource? replaced;
         lock (_gate)
         {
             _stop = true;
+            replaced = _job.Live;
             // This empty job with a higher Version makes the worker break out at its next version
             // check.
             _job = new Job { Version = _job.Version + 1 };
@@ -158,6 +208,7 @@ internal sealed class StreamWorker : IDisposable
         }
 
         _clock.Reset();
+        if (replaced is not null) _ = Task.Run(replaced.Dispose);
         StateChanged?.Invoke();
 
         // There is either no live thread to wait for, or the call comes from the worker itself,
@@ -212,6 +263,7 @@ internal sealed class StreamWorker : IDisposable
         // An activeVersion of -1 matches no job, so the first pass always loads sources.
         long activeVersion = -1;
         VideoFrameSource? vsrc = null;
+        MediaFrameSource? live = null;
         // 静态图片/多图轮播：全部帧常驻内存，到期只切换索引，不再解码。
         List<MediaFrameSource.Frame> carousel = new();
         var scaler = new FrameScaler();
@@ -249,6 +301,8 @@ internal sealed class StreamWorker : IDisposable
                     // opened, and the carousel and pacing state is reset.
                     vsrc?.Dispose();
                     vsrc = null;
+                    live?.Dispose();
+                    live = null;
                     foreach (var c in carousel)
                     {
                         c.Dispose();
@@ -261,13 +315,18 @@ internal sealed class StreamWorker : IDisposable
                     activeVersion = job.Version;
 
                     // StopAsync's empty job, or any job with no paths, ends the loop.
-                    if (_stop || (job.VideoPaths.Length == 0 && job.ImagePaths.Length == 0))
+                    if (_stop || (job.VideoPaths.Length == 0 && job.ImagePaths.Length == 0 && job.Live == null))
                     {
                         break;
                     }
 
+                    if (job.Live != null)
+                    {
+                        live = job.Live;
+                        StatusChanged?.Invoke("正在输出实时画面（滤镜自动缩放）");
+                    }
                     // A video path takes precedence over any image paths.
-                    if (job.VideoPaths.Length > 0)
+                    else if (job.VideoPaths.Length > 0)
                     {
                         vsrc = VideoFrameSource.Open(job.VideoPaths[0]);
                         StatusChanged?.Invoke($"正在输出视频（{vsrc.Width}×{vsrc.Height} → 滤镜自动缩放）");
@@ -308,7 +367,23 @@ internal sealed class StreamWorker : IDisposable
                     _clock.Restart();
                 }
 
-                if (vsrc != null) // —— 视频：逐帧驱动
+                if (live != null) // —— 摄像头/窗口：发送最新一帧
+                {
+                    // Until the first picture arrives there is nothing to send. Each pass sends
+                    // the latest one, scaled and overlaid like a still image.
+                    using var latest = live.ReadFrame(out _);
+                    if (latest != null)
+                    {
+                        var scaled = scaler.Scale(latest.Span, latest.Width, latest.Height, job.Zoom);
+                        var sample = overlayComp.Composite(scaled, latest.Width, latest.Height, GetOverlay());
+                        if (_sender.SendFrame(sample, latest.Width, latest.Height, true, job.Mirror))
+                        {
+                            Interlocked.Increment(ref _frames);
+                        }
+                    }
+                    Thread.Sleep(33);
+                }
+                else if (vsrc != null) // —— 视频：逐帧驱动
                 {
                     IMFSample* vsamp = vsrc.ReadCompressedSample(out long sampleTs);
                     if (vsamp == null)    // 源结束 → 循环或结束
@@ -431,6 +506,7 @@ internal sealed class StreamWorker : IDisposable
         finally
         {
             vsrc?.Dispose();
+            live?.Dispose();
             foreach (var c in carousel)
             {
                 c.Dispose();
@@ -523,6 +599,8 @@ internal sealed class StreamWorker : IDisposable
         public long Version;
         public string[] VideoPaths = Array.Empty<string>();
         public string[] ImagePaths = Array.Empty<string>();
+        /// <summary>A camera or window source; when set, the paths are empty.</summary>
+        public MediaFrameSource? Live;
         public int SlideSec = 5;
         public double Zoom = 1.0;
     }
