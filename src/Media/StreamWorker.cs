@@ -62,7 +62,7 @@ internal sealed class StreamWorker : IDisposable
     }
 
     public bool Start(string? videoPath, string[]? imagePaths, bool loop, bool mirror, int slideSec,
-        double zoom = 1.0)
+        double zoom = 1.0, MediaFrameSource? live = null)
     {
         MediaFrameSource? replaced;
         lock (_gate)
@@ -87,6 +87,7 @@ internal sealed class StreamWorker : IDisposable
                 Mirror = mirror,
                 SlideSec = Math.Clamp(slideSec, 1, 60),
                 Zoom = Math.Clamp(zoom, 0.5, 2.0),
+                Live = live,
                 Version = _job.Version + 1
             };
 
@@ -117,44 +118,8 @@ internal sealed class StreamWorker : IDisposable
     /// Starts output from a live source (camera or window), which the worker owns from now on and
     /// disposes when the job changes or the thread ends. On false the caller keeps it.
     /// </summary>
-    public bool StartLive(MediaFrameSource source, bool mirror, double zoom = 1.0)
-    {
-        MediaFrameSource? replaced;
-        lock (_gate)
-        {
-            if (_stopping)
-            {
-                StatusChanged?.Invoke("正在停止上一轮输出，请稍候");
-                return false;
-            }
-
-            replaced = _job.Live;
-            _job = new Job
-            {
-                Live = source,
-                Mirror = mirror,
-                Zoom = Math.Clamp(zoom, 0.5, 2.0),
-                Version = _job.Version + 1
-            };
-
-            Signature = $"live|{mirror}";
-            _stop = false;
-            _frames = 0;
-            _clock.Restart();
-            _running = true;
-            _stopping = false;
-
-            if (_thread is not { IsAlive: true })
-            {
-                _thread = new Thread(ThreadMain) { IsBackground = true, Name = "VirtualCameraStream" };
-                _thread.Start();
-            }
-        }
-
-        if (replaced is not null) _ = Task.Run(replaced.Dispose);
-        StateChanged?.Invoke();
-        return true;
-    }
+    public bool StartLive(MediaFrameSource source, bool mirror, double zoom = 1.0) =>
+        Start(null, null, false, mirror, 1, zoom, source);
 
     /// <summary>
     /// 同一轮输出中实时更新缩放。
