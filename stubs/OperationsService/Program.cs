@@ -7,7 +7,7 @@
  *                               commands.json; acked commands leave the queue; 403 while a file
  *                               named "blocked" exists
  *   GET  api/media.php?file=N   media/N
- *   GET  api/update.php         update.json
+ *   GET  api/update.php         update.json, or null (no offer) when there is none
  *   GET  downloads/N            downloads/N
  * Usage: OperationsService http://127.0.0.1:8080/ DATA_FOLDER
  */
@@ -59,7 +59,7 @@ public sealed class OperationsStub : IDisposable
                 ("GET", "api/client-config.php") => FromFile("config.json"),
                 ("POST", "api/client-sync") => Sync(request),
                 ("GET", "api/media.php") => FromFile("media", request.QueryString["file"]),
-                ("GET", "api/update.php") => FromFile("update.json"),
+                ("GET", "api/update.php") => (200, JsonSerializer.SerializeToUtf8Bytes(ReadJson("update.json"))),
                 ("GET", _) when path.StartsWith("downloads/", StringComparison.Ordinal) =>
                     FromFile("downloads", path["downloads/".Length..]),
                 _ => (404, Array.Empty<byte>()),

@@ -81,6 +81,8 @@ public class ServiceTests(ServiceFixture service)
         var manifest = await RemoteServices.CheckForUpdateAsync();
         Assert.Equal(("9.0.0", url), (manifest!.Version, manifest.Url));
 
+        service.Serve();
+        Assert.Null(await RemoteServices.CheckForUpdateAsync());
         service.Serve(("update.json", $$"""{"version": "{{RemoteServices.CurrentVersion()}}", "url": "{{url}}", "sha256": "{{hash}}"}"""));
         Assert.Null(await RemoteServices.CheckForUpdateAsync());
 
