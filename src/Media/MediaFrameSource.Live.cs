@@ -92,12 +92,19 @@ internal sealed partial class MediaFrameSource
         var pool = Direct3D11CaptureFramePool.CreateFreeThreaded(
             device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, item.Size);
         var session = pool.CreateCaptureSession(item);
+        var size = item.Size;
         pool.FrameArrived += async (sender, _) =>
         {
             try
             {
                 using var frame = sender.TryGetNextFrame();
                 if (frame is null) return;
+                // A resized window gets a pool of its new size, so the next frames follow it.
+                if (frame.ContentSize != size)
+                {
+                    size = frame.ContentSize;
+                    sender.Recreate(device, DirectXPixelFormat.B8G8R8A8UIntNormalized, 2, size);
+                }
                 using var bitmap = await SoftwareBitmap.CreateCopyFromSurfaceAsync(frame.Surface);
                 KeepLatest(bitmap, frame.SystemRelativeTime.Ticks);
             }

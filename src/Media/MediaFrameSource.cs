@@ -92,6 +92,9 @@ internal sealed partial class MediaFrameSource : IDisposable
         _height = h;
     }
 
+    /// <summary>The filter's shared memory: 3840×2160×8 bytes, that is this many RGBA pixels.</summary>
+    private const long MaxImagePixels = 3840L * 2160 * 8 / 4;
+
     private byte[]? _imagePixels;
     private int _width;
     private int _height;
@@ -110,12 +113,25 @@ internal sealed partial class MediaFrameSource : IDisposable
 
         BitmapPixelFormat fmt = BitmapPixelFormat.Bgra8;
 
-        // Alpha is ignored and colours are converted to sRGB. The identity BitmapTransform keeps
-        // the native size.
+        // The virtual camera's shared memory holds at most MaxImagePixels, so a larger picture is
+        // decoded scaled down to fit, keeping its aspect ratio; a smaller one keeps its native
+        // size. The scaled size is given in the stored orientation, which a rotated photo swaps.
+        var transform = new BitmapTransform();
+        double scale = Math.Sqrt(MaxImagePixels / ((double)w * h));
+        if (scale < 1)
+        {
+            transform.ScaledWidth = (uint)(decoder.PixelWidth * scale);
+            transform.ScaledHeight = (uint)(decoder.PixelHeight * scale);
+            (w, h) = w == decoder.PixelWidth
+                ? ((int)transform.ScaledWidth, (int)transform.ScaledHeight)
+                : ((int)transform.ScaledHeight, (int)transform.ScaledWidth);
+        }
+
+        // Alpha is ignored and colours are converted to sRGB.
         PixelDataProvider pixelProvider = await decoder.GetPixelDataAsync(
             fmt,
             BitmapAlphaMode.Ignore,
-            new BitmapTransform(),
+            transform,
             ExifOrientationMode.RespectExifOrientation,
             ColorManagementMode.ColorManageToSRgb);
 

@@ -389,7 +389,8 @@ internal sealed class StreamWorker : IDisposable
                         }
 
                         // 喂入后拉出所有已就绪的帧
-                        while (!_stop)
+                        // A new job (Start restarts the clock) ends both loops at once.
+                        while (!_stop && Volatile.Read(ref _job).Version == activeVersion)
                         {
                             long ts;
                             try
@@ -407,7 +408,8 @@ internal sealed class StreamWorker : IDisposable
                             if (streamBase < 0) streamBase = ts - _clock.ElapsedMilliseconds * 10_000;
                             long elapsedMs = (ts - streamBase) / 10_000;
                             // 节奏：按视频 PTS 节奏，等到墙钟追上，短时间 sleep 避免忙等
-                            while (!_stop && _clock.ElapsedMilliseconds < elapsedMs)
+                            while (!_stop && Volatile.Read(ref _job).Version == activeVersion &&
+                                   _clock.ElapsedMilliseconds < elapsedMs)
                             {
                                 Thread.Sleep(2);
                             }
