@@ -96,7 +96,8 @@ public partial class App : Application
             int idx = Array.IndexOf(argv, "--auto");
             if (idx >= 0 && idx + 1 < argv.Length && File.Exists(argv[idx + 1]))
             {
-                window.AutoStart(argv[idx + 1]);
+                // AutoStart needs a full path; a relative one is taken from the current folder.
+                window.AutoStart(Path.GetFullPath(argv[idx + 1]));
                 Log("Launch", "auto push started: " + argv[idx + 1]);
             }
         }

@@ -212,6 +212,8 @@ public sealed partial class MainWindow
 
     private void Loop_Toggled(object sender, RoutedEventArgs e) => ApplyOutputOptions();
 
+    private void SlideSecBox_TextChanged(object sender, TextChangedEventArgs e) => ApplyOutputOptions();
+
     /// <summary>
     /// Pushes mirror, loop and slide time to a running worker, as set_display_options does, and
     /// saves them.
@@ -302,8 +304,7 @@ public sealed partial class MainWindow
     // ===== 设置持久化 =====
     private void SaveSettings()
     {
-        // Returns at once while _initializing is set. This also applies to the call LoadSettings
-        // makes when no settings file exists yet.
+        // Returns at once while _initializing is set.
         if (_initializing) return;
         try
         {
@@ -332,10 +333,11 @@ public sealed partial class MainWindow
     {
         try
         {
-            // With no file, the current defaults are written. A JSON null makes Deserialize return
-            // null, and the controls are left untouched.
-            if (!File.Exists(SettingsPath)) { SaveSettings(); return; }
-            var s = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath));
+            // With no file, the first-run defaults of AppSettings fill the controls. A JSON null
+            // makes Deserialize return null, and the controls are left untouched.
+            var s = File.Exists(SettingsPath)
+                ? JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath))
+                : new AppSettings();
             if (s == null) return;
             LoopToggle.IsOn = s.Loop;
             MirrorCheck.IsChecked = s.Mirror;

@@ -20,8 +20,8 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
-using TelsaTix.Media;
 using System.Threading.Tasks;
+using TelsaTix.Media;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
@@ -39,29 +39,18 @@ namespace TelsaTix;
 public sealed partial class MainWindow : Window
 {
     /// <summary>
-    /// Scans the Media Foundation transform entries under `HKLM` and returns true at the first
-    /// entry whose `Categories` value is 16 bytes long and whose first four bytes, read with
-    /// `BitConverter`, equal the fixed constant; `LoadMediaFiles` refuses a video when this returns
-    /// false.
+    /// True when at least one video decoder (MFT_CATEGORY_VIDEO_DECODER) is registered: Windows
+    /// lists the transforms of each category as subkeys of its `Categories` key. `LoadMediaFiles`
+    /// refuses a video when this returns false.
     /// </summary>
     private static bool HasVideoDecoder()
     {
-        using var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows Media Foundation\Transforms");
-        // If the transforms key cannot be opened, the result is false, so video import is blocked
+        using var root = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            @"SOFTWARE\Classes\MediaFoundation\Transforms\Categories\{d6c02d4b-6833-45b4-971a-05a4b04bab91}");
+        // If the category key cannot be opened, the result is false, so video import is blocked
         // rather than failing.
         if (root is null) return false;
-        foreach (var name in root.GetSubKeyNames())
-        {
-            using var key = root.OpenSubKey(name);
-            // A subkey that cannot be found gives a null key, so `categories` becomes null, fails
-            // the pattern below and the entry is skipped.
-            var categories = key?.GetValue("Categories") as byte[];
-            // The `{ Length: 16 }` pattern rejects null and non-byte values before the read, so
-            // `ToUInt32` never reads past the array.
-            if (categories is { Length: 16 } && BitConverter.ToUInt32(categories, 0) == 0xD6C02D4B)
-                return true;
-        }
-        return false;
+        return root.SubKeyCount > 0;
     }
 
     /// <summary>
@@ -161,7 +150,6 @@ public sealed partial class MainWindow : Window
     private void ShowPreview()
     {
         EmptyState.Visibility = Visibility.Collapsed;
-        OverlayLayer.Visibility = Visibility.Visible;
         if (_isImage)
         {
             ResetVideoPreview();
@@ -191,7 +179,6 @@ public sealed partial class MainWindow : Window
     {
         try { VideoPreview.MediaPlayer?.Pause(); } catch { }
         try { VideoPreview.Source = null; } catch { }
-        try { VideoPreview.MediaPlayer?.Dispose(); } catch { }
     }
 
     /// <summary>
@@ -658,13 +645,15 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// While a capture is in flight, further requests return at once, so quick pointer moves do not
-    /// stack captures. The flat-window flag is checked again after the await because it can change
-    /// meanwhile. `ConfigureAwait(true)` resumes on the UI thread, which `StatusText` needs.
+    /// While a capture is in flight, further requests only mark that one more capture is due, which
+    /// runs when it ends, so quick pointer moves do not stack captures and the last change still
+    /// reaches the output. The flat-window flag is checked again after the await because it can
+    /// change meanwhile. `ConfigureAwait(true)` resumes on the UI thread, which `StatusText` needs.
     /// </summary>
     private async void RequestAnnotationOverlayCapture()
     {
-        if (_isFlatAnnotationWindow || _overlayCaptureRunning) return;
+        if (_isFlatAnnotationWindow) return;
+        if (_overlayCaptureRunning) { _overlayCaptureRequested = true; return; }
         try
         {
             _overlayCaptureRunning = true;
@@ -679,19 +668,29 @@ public sealed partial class MainWindow : Window
         finally
         {
             _overlayCaptureRunning = false;
+            if (_overlayCaptureRequested)
+            {
+                _overlayCaptureRequested = false;
+                RequestAnnotationOverlayCapture();
+            }
         }
     }
 
     /// <summary>
     /// Renders the overlay layer (watermark and annotations) as the output sees it: premultiplied
-    /// BGRA rows, top-down, at the layer's pixel size.
+    /// BGRA rows, top-down, at the layer's pixel size, with the preview mode that places the
+    /// picture in it.
     /// </summary>
     private async Task<FrameOverlay> CaptureAnnotationOverlayAsync()
     {
         var bitmap = new RenderTargetBitmap();
         await bitmap.RenderAsync(OverlayLayer);
         var pixels = await bitmap.GetPixelsAsync();
-        return new FrameOverlay { Width = bitmap.PixelWidth, Height = bitmap.PixelHeight, Pixels = pixels.ToArray() };
+        return new FrameOverlay
+        {
+            Width = bitmap.PixelWidth, Height = bitmap.PixelHeight, Pixels = pixels.ToArray(),
+            PreviewMode = PreviewModeCombo.SelectedIndex
+        };
     }
 
     /// <summary>
@@ -710,7 +709,14 @@ public sealed partial class MainWindow : Window
         VideoPreview.Stretch = stretch;
     }
 
-    private void PreviewModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) => ApplyPreviewMode();
+    /// <summary>
+    /// The overlay carries the preview mode, so a change after start-up captures it again.
+    /// </summary>
+    private void PreviewModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        ApplyPreviewMode();
+        if (!_initializing) RequestAnnotationOverlayCapture();
+    }
 
     /// <summary>
     /// The theme is applied only to `RootLayout` and is not saved here.

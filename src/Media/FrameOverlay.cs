@@ -13,4 +13,9 @@ internal sealed class FrameOverlay
     public int Width { get; init; }
     public int Height { get; init; }
     public byte[] Pixels { get; init; } = Array.Empty<byte>();
+    /// <summary>
+    /// How the preview places the picture in the layer, centred, by the preview mode box's index:
+    /// 1 stretches it over the layer, 2 fills the layer and crops, anything else fits it inside.
+    /// </summary>
+    public int PreviewMode { get; init; }
 }

@@ -1,7 +1,8 @@
 /*
- * Alpha-blends an overlay image onto a bottom-up RGBA frame and stretches the overlay to the frame
- * size with nearest-neighbour sampling. The result lives in one reused buffer, and the next call
- * overwrites it.
+ * Alpha-blends an overlay image onto a bottom-up RGBA frame with nearest-neighbour sampling. The
+ * frame covers the rectangle of the overlay where the preview shows the picture (see
+ * FrameOverlay.PreviewMode), or the whole overlay for a live source, which has no preview picture.
+ * The result lives in one reused buffer, and the next call overwrites it.
  */
 namespace TelsaTix.Media;
 
@@ -13,7 +14,7 @@ internal sealed class FrameOverlayCompositor
     private byte[] _buffer = Array.Empty<byte>();
 
     public ReadOnlySpan<byte> Composite(ReadOnlySpan<byte> rgbaBottomUp, int width, int height,
-        FrameOverlay? overlay)
+        FrameOverlay? overlay, bool wholeOverlay = false)
     {
         // If the overlay is absent, empty or too short for its stated size, the input span comes
         // back unchanged and nothing is copied.
@@ -30,19 +31,30 @@ internal sealed class FrameOverlayCompositor
         }
         rgbaBottomUp.CopyTo(_buffer);
 
+        // The picture's rectangle in the overlay, centred: for example a 400×400 frame fitted in an
+        // 800×600 overlay covers x 100..699; filled and cropped, it covers y -100..699.
+        double fit = (double)overlay.Width / width, fitY = (double)overlay.Height / height;
+        double scale = overlay.PreviewMode == 2 ? Math.Max(fit, fitY) : Math.Min(fit, fitY);
+        bool stretch = wholeOverlay || overlay.PreviewMode == 1;
+        int drawWidth = stretch ? overlay.Width : (int)Math.Round(width * scale);
+        int drawHeight = stretch ? overlay.Height : (int)Math.Round(height * scale);
+        int left = (overlay.Width - drawWidth) / 2, top = (overlay.Height - drawHeight) / 2;
+
         // 目标帧是倒排的(y=0 在底部),叠加源是 top-down
         for (int y = 0; y < height; y++)
         {
             // Frame row y counts from the bottom, so it maps to overlay row
-            // (height-1-y)*overlay.Height/height. With a height of 480 and an overlay height of
-            // 240, y=0 reads overlay row 239. The long product keeps large sizes from overflowing
-            // int.
-            int oy = (int)((long)(height - 1 - y) * overlay.Height / height);
+            // top+(height-1-y)*drawHeight/height. With a height of 480 and a stretched overlay
+            // height of 240, y=0 reads overlay row 239. The long product keeps large sizes from
+            // overflowing int. Rows outside the overlay get nothing.
+            int oy = top + (int)((long)(height - 1 - y) * drawHeight / height);
+            if (oy < 0 || oy >= overlay.Height) continue;
             int dstRow = y * width * 4;
             int srcRow = oy * overlay.Width * 4;
             for (int x = 0; x < width; x++)
             {
-                int ox = (int)((long)x * overlay.Width / width);
+                int ox = left + (int)((long)x * drawWidth / width);
+                if (ox < 0 || ox >= overlay.Width) continue;
                 int oi = srcRow + ox * 4;
                 int a = overlay.Pixels[oi + 3];
                 if (a == 0)

@@ -335,12 +335,13 @@ internal sealed class StreamWorker : IDisposable
                 if (live != null) // —— 摄像头/窗口：发送最新一帧
                 {
                     // Until the first picture arrives there is nothing to send. Each pass sends
-                    // the latest one, scaled and overlaid like a still image.
+                    // the latest one, scaled and overlaid like a still image, with the whole
+                    // overlay since no preview picture stands for it.
                     using var latest = live.ReadFrame(out _);
                     if (latest != null)
                     {
                         var scaled = scaler.Scale(latest.Span, latest.Width, latest.Height, job.Zoom);
-                        var sample = overlayComp.Composite(scaled, latest.Width, latest.Height, GetOverlay());
+                        var sample = overlayComp.Composite(scaled, latest.Width, latest.Height, GetOverlay(), wholeOverlay: true);
                         if (_sender.SendFrame(sample, latest.Width, latest.Height, true, job.Mirror))
                         {
                             Interlocked.Increment(ref _frames);

@@ -34,11 +34,36 @@ public class MediaTests
             Assert.Equal(new byte[] { 200, 200, 200, 200 }, Pixel(result, 4, 3, row));
         }
 
-        // A 1x2 overlay whose top row is opaque red lands on the frame's top row, the last one.
-        var top = new FrameOverlay { Width = 1, Height = 2, Pixels = [0, 0, 255, 255, 0, 0, 0, 0] };
+        // A stretched 1x2 overlay whose top row is opaque red lands on the frame's top row, the last one.
+        var top = new FrameOverlay { Width = 1, Height = 2, Pixels = [0, 0, 255, 255, 0, 0, 0, 0], PreviewMode = 1 };
         result = new FrameOverlayCompositor().Composite(frame, 4, 2, top);
         Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(result, 4, 2, 1));
         Assert.Equal(new byte[] { 200, 200, 200, 200 }, Pixel(result, 4, 2, 0));
+    }
+
+    [Fact]
+    public void Compositor_maps_the_frame_onto_the_overlay_where_the_preview_shows_the_picture()
+    {
+        // A 4x2 overlay whose columns are marked 1..4 in red, opaque; the frame is a 2x2 picture.
+        var overlay = new byte[4 * 2 * 4];
+        for (int i = 0; i < 8; i++) overlay.AsSpan(i * 4, 4).SetValues(0, 0, (byte)(i % 4 + 1), 255);
+        int[] Columns(int mode, bool whole = false)
+        {
+            var layer = new FrameOverlay { Width = 4, Height = 2, Pixels = overlay, PreviewMode = mode };
+            var result = new FrameOverlayCompositor().Composite(Gradient(2, 2), 2, 2, layer, whole);
+            return [Pixel(result, 2, 0, 0)[0], Pixel(result, 2, 1, 0)[0]];
+        }
+        // Fitted, the square picture sits in the middle two columns; stretched or live, it spans all four.
+        Assert.Equal([2, 3], Columns(0));
+        Assert.Equal([1, 3], Columns(1));
+        Assert.Equal([1, 3], Columns(0, whole: true));
+
+        // Filled and cropped, the square picture covers the 4x2 overlay: its middle rows get the
+        // overlay, and its outer rows, hidden in the preview, stay as they were.
+        var cropped = new FrameOverlayCompositor().Composite(Gradient(4, 4), 4, 4,
+            new FrameOverlay { Width = 4, Height = 2, Pixels = overlay, PreviewMode = 2 }).ToArray();
+        Assert.Equal([[0, 0, 100, 255], [1, 0, 0, 255], [1, 0, 0, 255], [0, 3, 100, 255]],
+            Enumerable.Range(0, 4).Select(row => Pixel(cropped, 4, 0, row)));
     }
 
     [Fact]
