@@ -33,8 +33,8 @@ internal sealed class FrameOverlayCompositor
 
         // The picture's rectangle in the overlay, centred: for example a 400×400 frame fitted in an
         // 800×600 overlay covers x 100..699; filled and cropped, it covers y -100..699.
-        double fit = (double)overlay.Width / width, fitY = (double)overlay.Height / height;
-        double scale = overlay.PreviewMode == 2 ? Math.Max(fit, fitY) : Math.Min(fit, fitY);
+        double scaleX = (double)overlay.Width / width, scaleY = (double)overlay.Height / height;
+        double scale = overlay.PreviewMode == 2 ? Math.Max(scaleX, scaleY) : Math.Min(scaleX, scaleY);
         bool stretch = wholeOverlay || overlay.PreviewMode == 1;
         int drawWidth = stretch ? overlay.Width : (int)Math.Round(width * scale);
         int drawHeight = stretch ? overlay.Height : (int)Math.Round(height * scale);
