@@ -63,9 +63,8 @@ internal static class DriverManager
 
         Directory.CreateDirectory(DeployDirectory);
         var dest = DeployedDll;
-        // The copy is skipped when a file with the same byte length already exists at the
-        // destination.
-        if (!File.Exists(dest) || new FileInfo(dest).Length != new FileInfo(AppBundleDll).Length)
+        // The copy is skipped when a file with the same bytes already exists at the destination.
+        if (!File.Exists(dest) || !File.ReadAllBytes(dest).AsSpan().SequenceEqual(File.ReadAllBytes(AppBundleDll)))
         {
             File.Copy(AppBundleDll, dest, overwrite: true);
         }

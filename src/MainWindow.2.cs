@@ -283,14 +283,14 @@ public sealed partial class MainWindow : Window
                 case "restart_app":
                     {
                         App.Log("RemoteCommand", "控制台请求重启应用");
-                        // Settings are saved before the new instance is launched, so it starts
-                        // with the current values.
+                        // Settings are saved and output is stopped before the new instance is
+                        // launched, so it starts with the current values and a released output.
                         SaveSettings();
+                        await _worker.StopAsync();
                         // If the process path is unknown, the executable in the application folder
                         // is launched, with that folder as the working directory.
                         string executable = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "QVCam.exe");
                         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(executable) { UseShellExecute = true, WorkingDirectory = AppContext.BaseDirectory });
-                        await _worker.StopAsync();
                         Microsoft.UI.Xaml.Application.Current.Exit();
                         status = "ok"; summary = "应用正在重启";
                         break;

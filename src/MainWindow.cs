@@ -33,6 +33,7 @@ using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.Media.Core;
 using System.Collections.Generic;
+using WinRT.Interop;
 
 namespace TelsaTix;
 
@@ -89,6 +90,8 @@ public sealed partial class MainWindow : Window
         picker.FileTypeFilter.Add(".wmv");
         picker.FileTypeFilter.Add(".avi");
         picker.FileTypeFilter.Add(".mkv");
+        // A desktop WinUI picker needs this window as its owner.
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
 
         var files = await picker.PickMultipleFilesAsync();
         LoadMediaFiles(files, startOutput: true);

@@ -103,7 +103,7 @@ internal sealed partial class MediaFrameSource : IDisposable
     private static async Task<(byte[] Pixels, int Width, int Height)> OpenImageAsync(string path)
     {
         StorageFile file = await StorageFile.GetFileFromPathAsync(path);
-        var access = await file.OpenReadAsync();
+        using var access = await file.OpenReadAsync();
         BitmapDecoder decoder = await BitmapDecoder.CreateAsync(access);
         // Oriented sizes are used because the pixel data is requested with EXIF orientation
         // applied. A rotated photo therefore reports swapped width and height that match the

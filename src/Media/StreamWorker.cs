@@ -227,6 +227,8 @@ internal sealed class StreamWorker : IDisposable
     {
         // An activeVersion of -1 matches no job, so the first pass always loads sources.
         long activeVersion = -1;
+        // The job this thread was started for; with activeVersion, what it has taken up to its end.
+        long startVersion = Volatile.Read(ref _job).Version;
         VideoFrameSource? vsrc = null;
         MediaFrameSource? live = null;
         // 静态图片/多图轮播：全部帧常驻内存，到期只切换索引，不再解码。
@@ -379,8 +381,9 @@ internal sealed class StreamWorker : IDisposable
                         catch (COMException ce) when (ce.HResult == MF_E_NOTACCEPTING) // 解码器输出未取走，先排空
                         {
                             // Ready output is pulled and sent first so the decoder can accept
-                            // input again.
+                            // input again, and then the same sample is pushed once more.
                             DrainDecoder(vsrc, ref streamBase, scaler);
+                            vsrc.PushDecoderInput(vsamp);
                         }
                         finally
                         {
@@ -482,14 +485,23 @@ internal sealed class StreamWorker : IDisposable
 
             carousel.Clear();
             // _thread is cleared only if it still refers to this thread, and _stopping is cleared
-            // so that Start can run again.
+            // so that Start can run again. A job that Start handed to this thread after it last
+            // took one, while it was already ending, gets a new thread instead.
             lock (_gate)
             {
-                _running = false;
-                _stopping = false;
                 if (_thread == Thread.CurrentThread)
                 {
                     _thread = null;
+                }
+                if (_thread == null && !_stop && _job.Version > Math.Max(activeVersion, startVersion))
+                {
+                    _thread = new Thread(ThreadMain) { IsBackground = true, Name = "VirtualCameraStream" };
+                    _thread.Start();
+                }
+                else
+                {
+                    _running = false;
+                    _stopping = false;
                 }
             }
             StateChanged?.Invoke();
