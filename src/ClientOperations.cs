@@ -124,10 +124,9 @@ internal static class ClientOperations
         // previousId is kept only in the 32-hex-digit "N" form, and any other value gets a fresh
         // GUID that is then written to disk.
         if (!Guid.TryParseExact(previousId, "N", out _)) previousId = Guid.NewGuid().ToString("N");
-        string value = previousId;
         Directory.CreateDirectory(Path.GetDirectoryName(IdentityPath)!);
-        File.WriteAllText(IdentityPath, value);
-        return value;
+        File.WriteAllText(IdentityPath, previousId);
+        return previousId;
     }
     public static string CountryCode =>
         System.Globalization.RegionInfo.CurrentRegion.TwoLetterISORegionName

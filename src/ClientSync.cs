@@ -166,14 +166,14 @@ internal static class ClientSync
             case "show_notice":
                 // A missing or non-string title becomes empty and fails the length check, so a
                 // notice always needs a title of 1 to 120 characters.
-                var title = RequireString(command, "title", 120) ?? "";
+                var title = OptionalString(command, "title", 120) ?? "";
                 if (title.Length == 0 || title.Length > 120)
                     throw new InvalidDataException("远程通知标题缺失或超长");
-                if ((RequireString(command, "body", 2000) ?? "").Length > 2000)
+                if ((OptionalString(command, "body", 2000) ?? "").Length > 2000)
                     throw new InvalidDataException("远程通知正文超限");
                 break;
             case "force_update":
-                var version = RequireString(command, "version", 20);
+                var version = OptionalString(command, "version", 20);
                 // A missing or empty version passes. Otherwise it must parse: "2.1.0" passes and
                 // "v2" fails.
                 if (!string.IsNullOrEmpty(version) && !Version.TryParse(version, out _))
@@ -182,13 +182,13 @@ internal static class ClientSync
             case "set_media_source":
                 // The asset key must be present as a string. An empty string still passes and
                 // skips the kind and hash checks below.
-                var asset = RequireString(command, "asset", 240);
+                var asset = OptionalString(command, "asset", 240);
                 if (asset is null) throw new InvalidDataException("素材字段无效");
                 if (asset.Length > 0 && !SafeFileName(asset)) throw new InvalidDataException("素材文件名不安全");
-                var kind = RequireString(command, "kind", 8);
+                var kind = OptionalString(command, "kind", 8);
                 if (asset.Length > 0 && kind is not ("image" or "video"))
                     throw new InvalidDataException("素材类型无效");
-                var sha = RequireString(command, "sha256", 64);
+                var sha = OptionalString(command, "sha256", 64);
                 // The hash must be exactly 64 hex characters, in either case.
                 if (asset.Length > 0 && (sha is not { Length: 64 } || !sha.All(Uri.IsHexDigit)))
                     throw new InvalidDataException("素材校验值无效");
@@ -201,9 +201,9 @@ internal static class ClientSync
                     throw new InvalidDataException("轮播间隔超出范围");
                 break;
             case "watermark":
-                if ((RequireString(command, "text", 120) ?? "").Length > 120)
+                if ((OptionalString(command, "text", 120) ?? "").Length > 120)
                     throw new InvalidDataException("水印文字超限");
-                var position = RequireString(command, "position", 20);
+                var position = OptionalString(command, "position", 20);
                 // A missing position passes; a present one must be one of the four corner names,
                 // compared case-sensitively.
                 if (position is not null and not ("bottom-right" or "bottom-left" or "top-right" or "top-left"))
@@ -227,13 +227,12 @@ internal static class ClientSync
     /// </summary>
     private static bool SafeFileName(string name)
     {
-        var allowed = name.Length is > 0 and <= 240 &&
+        return name.Length is > 0 and <= 240 &&
             name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 &&
             !name.Contains("..", StringComparison.Ordinal) && !name.StartsWith('.') &&
             name.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_');
-        return allowed;
     }
-    private static string? RequireString(SyncCommand command, string key, int max)
+    private static string? OptionalString(SyncCommand command, string key, int max)
     {
         // Returns null both when the key is missing and when it holds a non-string value such as a
         // number, so callers cannot tell these cases apart.

@@ -542,16 +542,16 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Looks up the key whose Chinese, English (Item1), Japanese (Item2) or additional translation
+    /// Looks up the key whose Chinese, English, Japanese or additional translation
     /// equals the value, so text already shown in any language can be translated again. For
-    /// example, "Add" with `_language` 2 resolves to "添加" and returns its Item2.
+    /// example, "Add" with `_language` 2 resolves to "添加" and returns its Japanese text.
     /// </summary>
     private string Localize(string value)
     {
         var chineseKey = value;
         foreach (var item in LocalizedText)
         {
-            if (item.Key == value || item.Value.Item1 == value || item.Value.Item2 == value ||
+            if (item.Key == value || item.Value.English == value || item.Value.Japanese == value ||
                 AdditionalTranslations.TryGetValue(item.Key, out var additional) && additional.Contains(value))
             {
                 chineseKey = item.Key;
@@ -575,15 +575,15 @@ public sealed partial class MainWindow : Window
             return chineseKey;
         if (LocalizedText.TryGetValue(chineseKey, out var text))
         {
-            if (_language == 1) return text.Item1;
-            if (_language == 2) return text.Item2;
+            if (_language == 1) return text.English;
+            if (_language == 2) return text.Japanese;
         }
         // Additional arrays start at language 3, so language 8 reads index 5, and each array needs
         // six entries.
         if (_language >= 3 && AdditionalTranslations.TryGetValue(chineseKey, out var values))
             return values[_language - 3];
         // Falls back to English, then to the key itself.
-        return LocalizedText.TryGetValue(chineseKey, out text) ? text.Item1 : chineseKey;
+        return LocalizedText.TryGetValue(chineseKey, out text) ? text.English : chineseKey;
     }
 
     /// <summary>

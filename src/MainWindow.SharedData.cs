@@ -221,7 +221,7 @@ public sealed partial class MainWindow : Window
     };
 
     // 状态消息可能在非 UI 线程触发，需要切换回 UI 线程更新。
-    private void setstatus(string status)
+    private void SetStatus(string status)
     {
         // TryEnqueue posts the lambda even when it is already called on the UI thread, so the text
         // changes on a later dispatcher pass, not before this method returns. Posted calls run in

@@ -247,7 +247,7 @@ public sealed partial class MainWindow : Window
             OutputRunning = _worker.Running,
             PreviewMode = PreviewModeCombo.SelectedIndex,
             Fps = Math.Round(_worker.Fps, 2),
-            _driveStatus = DriverStatus.Text,
+            DriverStatus = DriverStatus.Text,
         };
         await File.WriteAllTextAsync(
             path,

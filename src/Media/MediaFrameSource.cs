@@ -111,8 +111,6 @@ internal sealed partial class MediaFrameSource : IDisposable
         int w = (int)decoder.OrientedPixelWidth;
         int h = (int)decoder.OrientedPixelHeight;
 
-        BitmapPixelFormat fmt = BitmapPixelFormat.Bgra8;
-
         // The virtual camera's shared memory holds at most MaxImagePixels, so a larger picture is
         // decoded scaled down to fit, keeping its aspect ratio; a smaller one keeps its native
         // size. The scaled size is given in the stored orientation, which a rotated photo swaps.
@@ -129,7 +127,7 @@ internal sealed partial class MediaFrameSource : IDisposable
 
         // Alpha is ignored and colours are converted to sRGB.
         PixelDataProvider pixelProvider = await decoder.GetPixelDataAsync(
-            fmt,
+            BitmapPixelFormat.Bgra8,
             BitmapAlphaMode.Ignore,
             transform,
             ExifOrientationMode.RespectExifOrientation,
@@ -182,7 +180,7 @@ internal sealed partial class MediaFrameSource : IDisposable
             // With a top-down source, source row 0 lands in the last destination row; for example,
             // height 4 sends row 0 to row 3. Otherwise rows keep their order.
             int dstRowIdx = srcTopDown ? (height - 1 - row) : row;
-            byte* dstRow = dst + (long)dstRowIdx * dstStride;
+            byte* dstRow = dst + dstRowIdx * dstStride;
             byte* end = dstRow + dstStride;
 
             // BGRA → RGBA：每 4 字节交换 B/R，alpha 恒 255。

@@ -309,10 +309,10 @@ internal sealed class StreamWorker : IDisposable
                             // The frame stays in carousel until the next version change or until
                             // the thread exits. A decode error propagates to the outer catch and
                             // ends the thread.
-                            using var test = MediaFrameSource.Open(path);
-                            var tf = test.ReadFrame(out _) ??
+                            using var image = MediaFrameSource.Open(path);
+                            var frame = image.ReadFrame(out _) ??
                                 throw new InvalidOperationException("无法解码图片：" + Path.GetFileName(path));
-                            carousel.Add(tf);
+                            carousel.Add(frame);
                         }
 
 
@@ -419,8 +419,8 @@ internal sealed class StreamWorker : IDisposable
                             }
                             // 叠加层在缩放之后合成
                             var scaled = scaler.Scale(frame.Span, vsrc.Width, vsrc.Height, job.Zoom);
-                            var s2 = overlayComp.Composite(scaled, vsrc.Width, vsrc.Height, GetOverlay());
-                            if (_sender.SendFrame(s2, vsrc.Width, vsrc.Height, true, job.Mirror))
+                            var sample = overlayComp.Composite(scaled, vsrc.Width, vsrc.Height, GetOverlay());
+                            if (_sender.SendFrame(sample, vsrc.Width, vsrc.Height, true, job.Mirror))
                             {
                                 Interlocked.Increment(ref _frames);
                             }
@@ -530,19 +530,19 @@ internal sealed class StreamWorker : IDisposable
             using var frame = vsrc.ConvertDecoderOutput();
             if (first < 0) first = ts - _clock.ElapsedMilliseconds * 10_000;
 
-            var scaled = scaler.Scale(frame.Span, vsrc.Width, vsrc.Height, jobZoom());
-            var s2 = overlayComp.Composite(scaled, vsrc.Width, vsrc.Height, GetOverlay());
-            if (_sender.SendFrame(s2, vsrc.Width, vsrc.Height, true, jobMirror()))
+            var scaled = scaler.Scale(frame.Span, vsrc.Width, vsrc.Height, JobZoom());
+            var sample = overlayComp.Composite(scaled, vsrc.Width, vsrc.Height, GetOverlay());
+            if (_sender.SendFrame(sample, vsrc.Width, vsrc.Height, true, JobMirror()))
                 Interlocked.Increment(ref _frames);
         }
     }
 
-    private bool jobMirror()
+    private bool JobMirror()
     {
         lock (_gate) { return _job.Mirror; }
     }
 
-    private double jobZoom()
+    private double JobZoom()
     {
         lock (_gate) { return _job.Zoom; }
     }
